@@ -78,9 +78,9 @@ internal static class Builder {
     internal static void Build(string input, string destination, string log, Action<string> status, bool update = false, bool managed = false) {
         if (string.IsNullOrWhiteSpace(input) || string.IsNullOrWhiteSpace(destination)) throw new InvalidOperationException("Choose an Xbox ISO or game folder and an install folder.");
         input = Path.GetFullPath(input); destination = Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar);
-        // GetDirectoryName returns null for a drive root such as C:\, so installs directly on a
-        // root are refused.
-        string parent = Path.GetDirectoryName(destination); if (String.IsNullOrEmpty(parent)) throw new InvalidOperationException("Choose an install folder below the drive root.");
+        // GetDirectoryName returns null for a drive root such as C:\, and trimming leaves nothing of
+        // a Unix root, so installs directly on a root are refused.
+        string parent = destination.Length == 0 ? null : Path.GetDirectoryName(destination); if (String.IsNullOrEmpty(parent)) throw new InvalidOperationException("Choose an install folder below the drive root.");
         // Reuse happens when the input is this install's own game folder. That folder is then
         // validated and used in place, never copied.
         string existingInput = Path.Combine(destination, "game"); bool reuse = string.Equals(input.TrimEnd(Path.DirectorySeparatorChar), existingInput, StringComparison.OrdinalIgnoreCase);
