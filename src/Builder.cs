@@ -168,7 +168,7 @@ internal static class Builder {
                     }
                 }
                 // Updates return here and never reach the staged publish below.
-                status("ReSqueezed v0.2a is ready to play."); return;
+                status("ReSqueezed v" + Release + " is ready to play."); return;
             }
             File.Copy(executable, Path.Combine(staged, GameExe));
             File.Copy(Path.Combine(objects, "SDL3.dll"), Path.Combine(staged, "SDL3.dll"));

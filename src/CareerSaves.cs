@@ -4,7 +4,7 @@ internal sealed class CareerSaves {
 internal sealed class Profile { internal string Id; internal string Name; public override string ToString(){return Name + "  (" + Id + ")";} }
 internal sealed class Backup { internal string Path; internal DateTime Created; internal string Kind; public override string ToString(){return Created.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + "  •  " + Kind;} }
 const string TitleId = "545100ef";
-const string DirectoryPrefix = "UDATA/545100ef/";
+const string DirectoryPrefix = "UDATA/" + TitleId + "/";
 const string CareerFile = "juicey.dat";
 private readonly string installation, profiles, backups;
 internal CareerSaves(string installation) {
@@ -22,10 +22,10 @@ internal FileStream Lock() {
     // another holder already has it open.
     try { lockFile = new FileStream(Path.Combine(installation, ".juiced-save.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
     catch (IOException error) when ((error.HResult & 0xffff) == 32) { throw new InvalidOperationException("Close ReSqueezed before managing career saves."); }
-    string executable = Path.Combine(installation, "ReSqueezed.exe"), actual;
+    string executable = Path.Combine(installation, Builder.GameExe), actual;
     // On any failure the lock handle is released before rethrowing.
     try {
-        foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("ReSqueezed.exe")))
+        foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Builder.GameExe)))
             using (process) {
                 // Processes whose main module cannot be read are skipped rather than blocking.
                 try { actual = process.MainModule.FileName; } catch (System.ComponentModel.Win32Exception) { continue; } catch (InvalidOperationException) { continue; }

@@ -61,7 +61,7 @@ internal static class Dependencies {
             status("Downloading " + item.Name + "…");
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(item.Url);
-            request.UserAgent = "ReSqueezed-Launcher/0.2a";
+            request.UserAgent = "ReSqueezed-Launcher/" + Builder.Release;
             request.Timeout = 60000;
             request.ReadWriteTimeout = 60000;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())

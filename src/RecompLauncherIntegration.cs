@@ -52,7 +52,7 @@ internal static class RecompLauncherIntegration {
                 File.Delete(artifact);
                 WriteProgress("0", "Checking the game installation");
                 Builder.Prepare(gameFolder, install, log, BuildProgress);
-                File.WriteAllText(artifact, "0.2a");
+                File.WriteAllText(artifact, Builder.Release);
             }
             WriteProgress("1", "ReSqueezed is ready to play");
             return 0;
