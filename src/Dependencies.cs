@@ -4,7 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
-using IoCompression = System.IO.Compression;
+using System.IO.Compression;
 
 /// <summary>
 /// Installs every catalog dependency into Builder.Package. Each one is downloaded, checked against
@@ -93,8 +93,8 @@ internal static class Dependencies {
             }
             status("Installing " + item.Name + "…");
             Directory.CreateDirectory(staging);
-            using (IoCompression.ZipArchive zip = IoCompression.ZipFile.OpenRead(archive)) {
-                foreach (IoCompression.ZipArchiveEntry entry in zip.Entries) {
+            using (ZipArchive zip = ZipFile.OpenRead(archive)) {
+                foreach (ZipArchiveEntry entry in zip.Entries) {
                     string name = entry.FullName.Replace('\\', '/');
                     // Only entries under Prefix are kept, with the prefix stripped. Folder entries
                     // and the prefix folder itself are skipped.
@@ -108,7 +108,7 @@ internal static class Dependencies {
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     // With overwrite false, two entries mapping to the same path throw instead of
                     // replacing each other.
-                    IoCompression.ZipFileExtensions.ExtractToFile(entry, target, false);
+                    entry.ExtractToFile(target, false);
                 }
             }
             if (!File.Exists(Inside(staging, item.Probe))) throw new InvalidDataException(item.Name + " is missing its expected program.");
