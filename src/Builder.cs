@@ -145,7 +145,7 @@ internal static class Builder {
             if (ReadVersion(executable) != GameVersion) throw new InvalidOperationException("The build produced an unexpected version of ReSqueezed.exe.");
             if (update) {
                 // RunGame holds this same career-save lock for the whole play session.
-                using (FileStream writerLock = new CareerSaves(destination).Lock()) {
+                using (new CareerSaves(destination).Lock()) {
                     // The update check is repeated under the lock because another update may have
                     // completed meanwhile. Managed builds always proceed.
                     if (managed || UpdateAvailable(destination)) {
@@ -325,7 +325,7 @@ internal static class Builder {
         foreach (string key in start.EnvironmentVariables.Keys.Cast<string>()
             .Where(key => key.StartsWith("RECOMP_", StringComparison.OrdinalIgnoreCase)).ToArray())
             start.EnvironmentVariables.Remove(key);
-        var settings = new System.Collections.Generic.Dictionary<string, string> {
+        var settings = new Dictionary<string, string> {
             { "AC97_READY", "1" }, { "PB_EXEC", "1" }, { "PB_WALK", "dma" },
             { "VBLANK", "paced" }, { "TITLE_KEVENTS", "1" }, { "USB", "1" }, { "USB_PORT", "0" }, { "KEYBOARD", "1" },
             { "PB_BACKEND", "d3d11" }, { "APU_DSP_ACK", "auto" }, { "AUDIO_BUF_SAMPLES", "1024" }, { "AUDIO_BUF_COUNT", "8" },

@@ -113,9 +113,8 @@ internal static class Dependencies {
             }
             if (!File.Exists(Inside(staging, item.Probe))) throw new InvalidDataException(item.Name + " is missing its expected program.");
             if (item.Id == "python") {
-                string runtimePath = Path.Combine(staging, "python312._pth");
                 // Adds Lib/site-packages to the runtime's ._pth search list.
-                File.AppendAllText(runtimePath, Environment.NewLine + "Lib/site-packages" + Environment.NewLine);
+                File.AppendAllText(Path.Combine(staging, "python312._pth"), Environment.NewLine + "Lib/site-packages" + Environment.NewLine);
             }
             File.WriteAllText(Path.Combine(staging, ".juiced-dependency"), item.Sha256 + Environment.NewLine);
             // The old install is moved aside rather than deleted. If the swap fails it is moved
