@@ -83,13 +83,13 @@ internal static class Builder {
         string parent = destination.Length == 0 ? null : Path.GetDirectoryName(destination); if (String.IsNullOrEmpty(parent)) throw new InvalidOperationException("Choose an install folder below the drive root.");
         // Reuse happens when the input is this install's own game folder. That folder is then
         // validated and used in place, never copied.
-        string existingInput = Path.Combine(destination, "game"); bool reuse = string.Equals(input.TrimEnd(Path.DirectorySeparatorChar), existingInput, StringComparison.OrdinalIgnoreCase);
+        string installedGame = Path.Combine(destination, "game"); bool reuse = string.Equals(input.TrimEnd(Path.DirectorySeparatorChar), installedGame, StringComparison.OrdinalIgnoreCase);
         string[] reserved = { GameExe, "SDL3.dll", "SDL3-LICENSE.txt", "Play ReSqueezed.exe", "resqueezed-build.log" };
         // A fresh build refuses to overwrite any file it would publish. Only updates may touch
         // them.
         if (!update) foreach (string name in reserved) if (File.Exists(Path.Combine(destination, name)) || Directory.Exists(Path.Combine(destination, name))) throw new InvalidOperationException("The install folder already contains " + name + ". Use Update or choose another folder.");
         // An unrelated game folder would collide with the one about to be published.
-        if (!reuse && (Directory.Exists(existingInput) || File.Exists(existingInput))) throw new InvalidOperationException("A game folder already exists here. Select that folder as disc input or choose another install folder.");
+        if (!reuse && (Directory.Exists(installedGame) || File.Exists(installedGame))) throw new InvalidOperationException("A game folder already exists here. Select that folder as disc input or choose another install folder.");
         bool isoInput = File.Exists(input) && Path.GetExtension(input).Equals(".iso", StringComparison.OrdinalIgnoreCase);
         if (!isoInput && !Directory.Exists(input)) throw new InvalidOperationException("Choose an Xbox ISO or the extracted folder containing default.xbe.");
         status("Verifying the retail disc…");
@@ -101,8 +101,8 @@ internal static class Builder {
             string discRoot = input.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if ((destination + Path.DirectorySeparatorChar).StartsWith(discRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Choose an install folder outside the extracted disc folder.");
         }
-        string source = Path.Combine(Package, "source", "ReSqueezed"), builder = Path.Combine(Package, "source", "xboxrecomp");
-        if (!File.Exists(Path.Combine(source, "CMakeLists.txt")) || !File.Exists(Path.Combine(builder, "CMakeLists.txt"))) throw new InvalidOperationException("Extract the complete builder ZIP so the source folder is beside the launcher.");
+        string source = Path.Combine(Package, "source", "ReSqueezed"), recompiler = Path.Combine(Package, "source", "xboxrecomp");
+        if (!File.Exists(Path.Combine(source, "CMakeLists.txt")) || !File.Exists(Path.Combine(recompiler, "CMakeLists.txt"))) throw new InvalidOperationException("Extract the complete builder ZIP so the source folder is beside the launcher.");
         Dependencies.Ensure(status);
         string python = BundledTool(@"python\python.exe");
         string extract = isoInput ? BundledTool(@"extract-xiso\extract-xiso.exe") : null;
@@ -126,15 +126,15 @@ internal static class Builder {
                 status("Copying the extracted disc…"); Directory.CreateDirectory(extracted); CopyDisc(input, extracted);
             }
             // The copy or extraction is validated again, not just the source it came from.
-            DiscValidator.ValidateFolder(reuse ? existingInput : extracted);
+            DiscValidator.ValidateFolder(reuse ? installedGame : extracted);
             status("Generating code from your disc…");
             CopyProject(source, project);
-            Run(python, transaction, log, path, Path.Combine(project, "build-support", "generate.py"), "--game", reuse ? existingInput : extracted, "--project", project,
+            Run(python, transaction, log, path, Path.Combine(project, "build-support", "generate.py"), "--game", reuse ? installedGame : extracted, "--project", project,
                 "--pipeline", Path.Combine(Package, "source", "pipeline"), "--scratch", Path.Combine(transaction, "analysis"));
             status("Configuring the Windows x64 build…");
             Run(cmake, transaction, log, path, "-S", project, "-B", objects, "-G", "Ninja",
                 "-DCMAKE_BUILD_TYPE=Release", "-DCMAKE_C_COMPILER=" + clang, "-DCMAKE_MAKE_PROGRAM=" + ninja,
-                "-DCMAKE_EXE_LINKER_FLAGS=-static", "-DXBOXRECOMP_DIR=" + builder, "-DJUICED_SDL3_DIR=" + Path.Combine(Package, "tools", "sdl3"),
+                "-DCMAKE_EXE_LINKER_FLAGS=-static", "-DXBOXRECOMP_DIR=" + recompiler, "-DJUICED_SDL3_DIR=" + Path.Combine(Package, "tools", "sdl3"),
                 "-DXBOXRECOMP_WIN_VULKAN=OFF", "-DXBOXRECOMP_ENHANCE=OFF", "-DXBOXRECOMP_OVERLAY=OFF");
             status("Compiling ReSqueezed…");
             Run(cmake, transaction, log, path, "--build", objects, "--target", "ReSqueezed", "--parallel",
@@ -159,12 +159,12 @@ internal static class Builder {
                     string installed = Path.Combine(destination, GameExe);
                     // The game folder is moved before the executable is swapped. If the swap
                     // fails, the folder is moved back so the install stays as it was.
-                    if (!reuse) Directory.Move(extracted, existingInput);
+                    if (!reuse) Directory.Move(extracted, installedGame);
                     try {
                         // File.Replace needs an existing target, so a fresh target is moved into
                         // place instead.
                         if (File.Exists(installed)) File.Replace(executable, installed, null); else File.Move(executable, installed);
-                    } catch { if (!reuse) Directory.Move(existingInput, extracted); throw; }
+                    } catch { if (!reuse) Directory.Move(installedGame, extracted); throw; }
                     }
                 }
                 // Updates return here and never reach the staged publish below.
