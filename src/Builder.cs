@@ -304,7 +304,7 @@ internal static class Builder {
         if (!Installed(installation)) throw new InvalidOperationException("Choose a completed ReSqueezed installation.");
         string marker = Path.Combine(installation, "skip-startup-movies.enabled");
         // OpenOrCreate leaves an existing marker untouched. Only the file's presence matters.
-        if (enabled) { using (FileStream stream = File.Open(marker, FileMode.OpenOrCreate)) { } }
+        if (enabled) { using (File.Open(marker, FileMode.OpenOrCreate)) { } }
         else File.Delete(marker);
     }
 
